@@ -48,7 +48,7 @@ internal static class Factory
         foreach(var a in r.GetComponentsInChildren<Animator>(true))UnityEngine.Object.DestroyImmediate(a);
         foreach(var f in r.GetComponentsInChildren<AudioLowPassFilter>(true))UnityEngine.Object.DestroyImmediate(f);
         foreach(var a in r.GetComponentsInChildren<AudioSource>(true))UnityEngine.Object.DestroyImmediate(a);
-        foreach(var p in r.GetComponentsInChildren<ParticleSystem>(true))if(p)UnityEngine.Object.DestroyImmediate(p.gameObject);
+        foreach(var ps in r.GetComponentsInChildren<ParticleSystem>(true))if(ps)UnityEngine.Object.DestroyImmediate(ps.gameObject);
         foreach(var rend in r.GetComponentsInChildren<Renderer>(true))if(rend)UnityEngine.Object.DestroyImmediate(rend);
         foreach(var mf in r.GetComponentsInChildren<MeshFilter>(true))UnityEngine.Object.DestroyImmediate(mf);
         foreach(var c in r.GetComponentsInChildren<ParentConstraint>(true))UnityEngine.Object.DestroyImmediate(c);

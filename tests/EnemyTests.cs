@@ -1,0 +1,89 @@
+// Jobs 2 to 6: registration, spawn selection, diagnostics and a creature fighting on a played floor.
+using System.Reflection;
+using AfterHours;
+using BepInEx;
+using REPOLib.Modules;
+using UnityEngine;
+using Xunit;
+
+[Collection("host")]
+public class EnemyTests(Host host)
+{
+    static List<EnemySetup> Picked(EnemyDirector d) => (List<EnemySetup>)typeof(EnemyDirector).GetField("enemyListCurrent", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(d)!;
+
+    // Each played floor makes a new EnemyDirector whose Start registers again.
+    static EnemyDirector Floor() { GameHost.PlayLevel(); PlayerLoop.Run(.2f); return EnemyDirector.instance; }
+
+    [Fact]
+    public void Registration_puts_each_creature_in_its_tier_once_however_often_a_director_starts()
+    {
+        var director = Floor();
+        typeof(EnemyDirector).GetMethod("Start", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(director, null);
+        Assert.Equal(42, Factory.Definitions.Count);
+        foreach (var (setup, d) in Factory.Definitions)
+        {
+            Assert.Single(Factory.List(director, d.tier), s => s == setup);
+            Assert.Contains(setup, Enemies.RegisteredEnemies);
+            Assert.Equal(EncounterRules.SpawnMin(d.index, d.tier), ((PrefabRef)setup.spawnObjects[0]).Prefab.GetComponent<EnemyParent>().SpawnedTimeMin);
+        }
+    }
+
+    [Fact]
+    public void Selection_follows_the_share_and_the_roster_and_the_report_follows_the_selection()
+    {
+        var director = Floor();
+        try
+        {
+            Plugin.Share.Value = 100;
+            director.AmountSetup();
+            Assert.All(Picked(director), s => Assert.True(Factory.IsOurs(s)));
+            // Only creature 0 (tier 1) enabled: tier 2 and 3 slots fall back across tiers to it.
+            foreach (var d in Assets.Roster) Plugin.Enabled[d.index].Value = d.index == 0;
+            director.AmountSetup();
+            Assert.All(Picked(director), s => Assert.True(Factory.TryDefinition(s, out var d) && d.index == 0));
+            var status = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "AfterHours-spawn-status.txt"));
+            Assert.Contains("Registered definitions: 42", status);
+            Assert.Contains("Enabled roster: " + Assets.Roster[0].name + "\n", status);
+            Assert.Contains("Selected floor roster: Enemy - AH - " + Assets.Roster[0].name, status);
+            Assert.Contains("SPAWN PICK: share=100%; pool=After Hours; candidates=1; capsApplied=True; crossTier=True", File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "AfterHours-diagnostics.log")));
+            Plugin.Share.Value = 0;
+            director.AmountSetup();
+            Assert.All(Picked(director), s => Assert.False(Factory.IsOurs(s)));
+        }
+        finally { Plugin.Share.Value = 42; foreach (var d in Assets.Roster) Plugin.Enabled[d.index].Value = true; }
+    }
+
+    [Fact]
+    public void A_spawned_creature_notices_attacks_and_damages_the_player_then_dies_into_debris()
+    {
+        Plugin.Share.Value = 0;
+        try
+        {
+            Floor();
+            var player = PlayerAvatar.instance;
+            var def = Assets.Roster[4];
+            var setup = Factory.Definitions.First(p => p.Value.index == def.index).Key;
+            var parent = Enemies.SpawnEnemy(setup, player.transform.position + Vector3.forward * 2.5f, Quaternion.identity).Single();
+            parent.DespawnedTimerSet(.05f, false);
+            var brain = parent.GetComponentInChildren<CreatureBrain>(true);
+            var rest = Quaternion.identity; var posed = false;
+            for (int i = 0; i < 60 * 20 && player.playerHealth.health == 100; i++)
+            {
+                PlayerLoop.Frame();
+                posed |= brain.Rig && brain.Phase != 0 && brain.Rig.transform.localRotation != rest;
+            }
+            Assert.Equal(100 - Mathf.RoundToInt(def.damage * Plugin.Damage.Value), player.playerHealth.health);
+            Assert.True(posed, "the rig took an attack pose");
+            var log = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "AfterHours-diagnostics.log"));
+            foreach (var e in new[] { "spawn active", "target noticed", "attack begin", "damage=" + Mathf.RoundToInt(def.damage * Plugin.Damage.Value) })
+                Assert.Contains("CREATURE " + def.name + ": " + e, log);
+            brain.Enemy.Health.Hurt(10000, Vector3.forward);
+            Assert.Contains("CREATURE " + def.name + ": death", File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "AfterHours-diagnostics.log")));
+            Assert.NotEmpty(Object.FindObjectsOfType<Transform>().Where(t => t.name == "After Hours debris"));
+            Assert.False(parent.Spawned);
+            PlayerLoop.Run(2.5f);
+            Assert.Empty(Object.FindObjectsOfType<Transform>().Where(t => t.name == "After Hours debris"));
+        }
+        finally { Plugin.Share.Value = 42; }
+    }
+}

@@ -1,0 +1,27 @@
+// One booted host for all tests: the plug-in keeps its state in statics (Assets.Load throws when run
+// twice, Harmony patches are process-wide), so it is loaded once, as the mod loader loads it.
+using BepInEx;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public sealed class Host
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "afterhours-tests-" + Environment.ProcessId);
+    public static string Config => Path.Combine(Root, "config", "ralvedor.afterhours.cfg");
+
+    public Host()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Config)!);
+        // A value edited in the .cfg before the start is the one the plug-in must read.
+        File.WriteAllText(Config, "[Host - General]\nSpawn share percent = 42\n");
+        Paths.BepInExRootPath = Root;
+        BepInEx.Bootstrap.Chainloader.LoadPlugin(typeof(AfterHours.Plugin));
+        GameHost.Boot();
+        PlayerLoop.Run(1);
+    }
+}
+
+[CollectionDefinition("host")]
+public sealed class HostCollection : ICollectionFixture<Host> { }
