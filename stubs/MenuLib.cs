@@ -90,10 +90,9 @@ namespace MenuLib
         public static REPOPopupPage CreateREPOPopupPage(string headerText, REPOPopupPage.PresetSide presetSide, bool shouldCachePage = false,
             bool pageDimmerVisibility = false, float spacing = 5f)
         {
-            // The page starts closed (inactive) until OpenPage, under the stand-in menu root.
+            // The page is built active under the stand-in menu root; OpenPage lists it as open.
             if (!root) { root = new GameObject("MenuLib Pages"); root.AddComponent<RectTransform>(); }
             var page = Element<REPOPopupPage>("Menu Page " + headerText, root.transform, new Vector2(presetSide == REPOPopupPage.PresetSide.Left ? -200 : 200, 0), new Vector2(420, 460));
-            page.gameObject.SetActive(false);
             page.presetSide = presetSide; page.isCachedPage = shouldCachePage; page.pageDimmerVisibility = pageDimmerVisibility; page.spacing = spacing;
             page.headerTMP = Text(page.transform, "Header", headerText);
             var content = new GameObject("Scroll View Content"); content.AddComponent<RectTransform>(); content.transform.SetParent(page.transform, false);

@@ -7,7 +7,7 @@ using UnityEngine;
 using Xunit;
 
 [Collection("host")]
-public class EnemyTests(Host host)
+public class EnemyTests
 {
     static List<EnemySetup> Picked(EnemyDirector d) => (List<EnemySetup>)typeof(EnemyDirector).GetField("enemyListCurrent", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(d)!;
 
@@ -63,7 +63,7 @@ public class EnemyTests(Host host)
             var player = PlayerAvatar.instance;
             var def = Assets.Roster[4];
             var setup = Factory.Definitions.First(p => p.Value.index == def.index).Key;
-            var parent = Enemies.SpawnEnemy(setup, player.transform.position + Vector3.forward * 2.5f, Quaternion.identity).Single();
+            var parent = Enemies.SpawnEnemy(setup, player.transform.position + Vector3.forward * 2f, Quaternion.identity).Single();
             parent.DespawnedTimerSet(.05f, false);
             var brain = parent.GetComponentInChildren<CreatureBrain>(true);
             var rest = Quaternion.identity; var posed = false;
@@ -77,12 +77,28 @@ public class EnemyTests(Host host)
             var log = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "AfterHours-diagnostics.log"));
             foreach (var e in new[] { "spawn active", "target noticed", "attack begin", "damage=" + Mathf.RoundToInt(def.damage * Plugin.Damage.Value) })
                 Assert.Contains("CREATURE " + def.name + ": " + e, log);
+            // Its signature hit afflicts the local player: vignette and desaturation while it lasts.
+            PlayerLoop.Frame();
+            Assert.True(PostProcessing.Instance.vignetteIntensity > 0 && PostProcessing.Instance.saturation < 0);
+            // A wall on layer Default between them blocks its sight, so it loses the player and searches.
+            Vector3 eye = brain.Enemy.CenterTransform.position, target = player.PlayerVisionTarget.VisionTransform.position;
+            var wall = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            wall.transform.position = (eye + target) / 2; wall.transform.rotation = Quaternion.LookRotation(target - eye);
+            wall.transform.localScale = new Vector3(4, 4, .2f);
+            int seen = log.Split("target escaped").Length;
+            for (int k = 0; k < 300 && brain.Target; k++) PlayerLoop.Frame();
+            Assert.False(brain.Visible(player));
+            Assert.True(File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "AfterHours-diagnostics.log")).Split("target escaped").Length > seen);
+            Object.Destroy(wall);
             brain.Enemy.Health.Hurt(10000, Vector3.forward);
-            Assert.Contains("CREATURE " + def.name + ": death", File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "AfterHours-diagnostics.log")));
-            Assert.NotEmpty(Object.FindObjectsOfType<Transform>().Where(t => t.name == "After Hours debris"));
+            log = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "AfterHours-diagnostics.log"));
+            int hurt = log.LastIndexOf("CREATURE " + def.name + ": hurt; health="), death = log.LastIndexOf("CREATURE " + def.name + ": death");
+            Assert.True(hurt >= 0 && hurt < death);
+            Assert.Contains(Object.FindObjectsOfType<Transform>(), t => t.name == "After Hours debris");
             Assert.False(parent.Spawned);
-            PlayerLoop.Run(2.5f);
-            Assert.Empty(Object.FindObjectsOfType<Transform>().Where(t => t.name == "After Hours debris"));
+            PlayerLoop.Run(3.5f);
+            Assert.DoesNotContain(Object.FindObjectsOfType<Transform>(), t => t.name == "After Hours debris");
+            Assert.True(PostProcessing.Instance.vignetteIntensity == 0 && PostProcessing.Instance.saturation == 0);
         }
         finally { Plugin.Share.Value = 42; }
     }

@@ -4,7 +4,7 @@ using UnityEngine;
 using Xunit;
 
 [Collection("host")]
-public class LoadTests(Host host)
+public class LoadTests
 {
     [Fact]
     public void Load_binds_every_setting_reads_the_edited_cfg_and_attaches_the_runtime_once()
