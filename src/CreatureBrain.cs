@@ -816,7 +816,7 @@ public sealed class CreatureBrain : MonoBehaviour, IPunObservable
                     break;
                 case 15: for(int i=0;i<2;i++) if(t>=i*.55f && t<i*.55f+.35f) if(Cone(p,Origin,Quaternion.Euler(0,i==0?55:-55,0)*Forward,signatureReach,.72f)) Hit(p,i,.7f); break;
                 case 16: if(t>.18f&&Cone(p,Origin,Forward,signatureReach,.72f)) Hit(p); break;
-                case 17: if(t<1.25f&&horizontal<signatureReach) PullPlayer(p, (int)(t / .45f)); if(t>=1.65f&&t<2.5f&&Cone(p,Origin,Quaternion.Euler(0,(t-1.65f)*420,0)*Forward,signatureReach,.86f)) Hit(p,0,1,(Flat(p.transform.position-Origin)).normalized*3); break;
+                case 17: if(t<1.25f&&horizontal<signatureReach) PullPlayer(p, (int)(t / .45f)); for(float s=Mathf.Max(prev,1.65f);s<=t&&s<2.5f;s+=.02f) if(Cone(p,Origin,Quaternion.Euler(0,(s-1.65f)*420,0)*Forward,signatureReach,.86f)) Hit(p,0,1,(Flat(p.transform.position-Origin)).normalized*3); break;
                 case 18: for(int i=0;i<3;i++) if(t>=i*.5f && t<i*.5f+.35f) if(Disk(p,i==0?A:i==1?B:C,1)||Line(p,sweepOrigin,Feet,.9f)) Hit(p,i,.65f); break;
                 case 19: for(int i=0;i<3;i++) if(t>=i*.55f && t<i*.55f+.5f) if(Disk(p,i==0?A:i==1?B:C,.85f)) Hit(p,i,.7f); break;
                 case 20: if(Gaze(p)>.6f && (Disk(p,Feet,1.5f)||Line(p,sweepOrigin,Feet,1.15f))) Hit(p); break;
@@ -837,7 +837,7 @@ public sealed class CreatureBrain : MonoBehaviour, IPunObservable
                 // Three beams start 0.8 s apart, each travelling 3.8 m per second, and each beam
                 // uses its own stage.
                 case 36: for(int i=0;i<3;i++){float elapsed=t-i*.8f,prior=prev-i*.8f,length=Distance(A,B);if(elapsed>=0&&elapsed*3.8f<=length&&Line(p,A+Forward*Mathf.Max(0,prior)*3.8f,A+Forward*elapsed*3.8f,.48f))Hit(p,i,.55f);} break;
-                case 37: sweep=Quaternion.Euler(0,SpecialAttackRules.SpinDegrees(t),0)*Forward; if(t>=.35f&&t<2.9f&&!p.isCrouching&&!p.isCrawling&&Cone(p,Origin,sweep,signatureReach,.9f))Hit(p,t<1.6f?0:1,.55f,sweep*3); break;
+                case 37: for(float s=Mathf.Max(prev,.35f);s<=t&&s<2.9f;s+=.02f){sweep=Quaternion.Euler(0,SpecialAttackRules.SpinDegrees(s),0)*Forward; if(!p.isCrouching&&!p.isCrawling&&Cone(p,Origin,sweep,signatureReach,.9f))Hit(p,s<1.6f?0:1,.55f,sweep*3);} break;
                 case 38: if(Cone(p,Origin,Forward,signatureReach,.35f)) Hit(p); break;
                 case 39: if(t>.5f&&Disk(p,A,2.1f)) Hit(p,0,1,(Flat(Origin-p.transform.position)).normalized*2); break;
                 case 40: if(t>.2f&&(Line(p,A-Forward*2,A+Forward*2,.38f)||Line(p,A-Vector3.Cross(Vector3.up,Forward)*2,A+Vector3.Cross(Vector3.up,Forward)*2,.38f))) Hit(p); break;

@@ -128,11 +128,12 @@ public sealed class RuntimeTests : MonoBehaviour {
                 var grabbed = UnityEngine.Object.FindObjectsOfType<PhysGrabObject>().FirstOrDefault(o => !o.isEnemy && !o.isPlayer);
                 // The player holds a non-enemy, non-player grab object for these indices. It is
                 // cleared again after the attack checks.
-                if (definition.index==0 || definition.index==6 || definition.index==10) player.physGrabber.grabbedPhysGrabObject = grabbed;
-                if (definition.index == 20 || definition.index == 23) player.localCamera.transform.LookAt(brain.Enemy.CenterTransform.position);
+                if (definition.index==0 || definition.index==6 || definition.index==10 || definition.index==31) player.physGrabber.grabbedPhysGrabObject = grabbed;
+                if (definition.index == 20 || definition.index == 23 || definition.index == 33) player.localCamera.transform.LookAt(brain.Enemy.CenterTransform.position);
                 else if (definition.index == 28) player.localCamera.transform.rotation = Quaternion.LookRotation(Quaternion.Euler(0, 60, 0) * (brain.Enemy.CenterTransform.position - player.localCamera.transform.position));
                 else player.localCamera.transform.rotation = Quaternion.LookRotation(facing);
                 if (definition.index == 23) player.flashlightController.LightActive = true;
+                if (definition.index == 33) player.rbVelocity = facing * 2f;
                 // Began is set back by the creature's tell time, so the attack starts as if the
                 // warning phase had already run out.
                 brain.Begin(player, 0); brain.Phase = 2; brain.Began = CreatureBrain.Clock - definition.tell;
@@ -143,6 +144,7 @@ public sealed class RuntimeTests : MonoBehaviour {
                 if (definition.index==22) brain.A-=brain.Forward*2f;
                 if (definition.index==27) brain.A-=brain.Forward*.6f;
                 if (definition.index==24) player.Spawn(brain.Origin+brain.Forward*.9f+Vector3.up*.2f,Quaternion.identity);
+                if (definition.index==30 || definition.index==35) player.Spawn(brain.Origin+brain.Forward*.5f+Vector3.up*.2f,Quaternion.identity);
                 // Invincibility was granted at the start of the loop, so it is cleared here just
                 // before the attacks. Otherwise the damage checks would see no damage.
                 player.playerHealth.InvincibleSet(0f);
@@ -434,7 +436,7 @@ public sealed class RuntimeTests : MonoBehaviour {
         void Position(Vector3 point){player.Spawn(point,Quaternion.LookRotation(-direction));player.transform.position=point;player.PlayerVisionTarget.VisionTransform.position=point+Vector3.up*.65f;player.RoomVolumeCheck.inTruck=false;player.isDisabled=false;player.isCrouching=false;player.isCrawling=false;player.isSprinting=true;player.isGrounded=true;player.rbVelocity=direction*2f;player.playerHealth.health=100;player.playerHealth.InvincibleSet(0f);player.localCamera.transform.LookAt(brain.Enemy.CenterTransform.position);}
         // Two indices are placed at 0.5 instead of 1.7, closer to the creature.
         Position(brainPosition + direction * ((brain.index==30||brain.index==35)?.5f:1.7f) + Vector3.up * .1f);
-        brain.Begin(player,0);brain.Phase=2;brain.Began=CreatureBrain.Clock-brain.Def.tell;
+        brain.Phase=0;brain.Begin(player,0);brain.Phase=2;brain.Began=CreatureBrain.Clock-brain.Def.tell;
         GameObject target=null;
         if(brain.index==31){target=UnityEngine.Object.Instantiate(LootFactory.Prefabs[0],player.transform.position,Quaternion.identity);target.SetActive(true);player.physGrabber.grabbedPhysGrabObject=target.GetComponent<PhysGrabObject>();}
         if(brain.index==33){brain.B=player.transform.position;player.rbVelocity=direction*2f;}
@@ -448,7 +450,7 @@ public sealed class RuntimeTests : MonoBehaviour {
         player.physGrabber.grabbedPhysGrabObject=null;if(target)Destroy(target);
         // Begin is called again and the victim is moved 20 units away, so a full replay must leave
         // health at 100.
-        brain.Begin(player,0);brain.Phase=2;Position(brainPosition + direction * 20f);
+        brain.Phase=0;brain.Begin(player,0);brain.Phase=2;Position(brainPosition + direction * 20f);
         for(int i=0;i<20;i++){float t=i*brain.ActiveDuration/20f;attack.Invoke(brain,new object[]{t,Mathf.Max(0,t-brain.ActiveDuration/20f)});}
         Check(player.playerHealth.health == 100,"Out-of-range victim damaged: "+brain.Def.name);
         Record("PASS combat " + brain.Def.name + ": damage, per-stage duplicate protection, outside-range safety");

@@ -143,10 +143,11 @@ public class RunManager : MonoBehaviour
 public class StatsManager : MonoBehaviour
 {
     public static StatsManager instance;
-    // Saves are kept in memory: file name and the run progress saved.
+    // Saves are kept in memory: file name and the run progress saved. Each is also printed, so a
+    // run's output shows whether one was written.
     public readonly List<string> Saves = new();
     void Awake() => instance = this;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void SaveGame(string fileName) => Saves.Add(fileName + ": levelsCompleted=" + RunManager.instance.levelsCompleted);
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SaveGame(string fileName) { Saves.Add(fileName + ": levelsCompleted=" + RunManager.instance.levelsCompleted); Debug.Log("Game saved: " + Saves[Saves.Count - 1]); }
 }
 
 public class TutorialDirector : MonoBehaviour
