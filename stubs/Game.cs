@@ -126,7 +126,7 @@ public class RunManager : MonoBehaviour
     public void ChangeLevel(bool completedLevel, bool levelFailed, ChangeLevelType changeLevelType = ChangeLevelType.Normal)
     {
         levelsCompleted = levelFailed ? 0 : levelsCompleted + (completedLevel ? 1 : 0);
-        StatsManager.instance.SaveGame("REPO_SAVE");
+        StatsManager.instance.SaveGame("run");
         Load(changeLevelType);
     }
     public void ResetProgress() => levelsCompleted = 0;
