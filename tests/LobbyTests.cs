@@ -78,12 +78,14 @@ public class LobbyTests
             PhotonNetwork.CreateRoom("state");
             var player = PlayerAvatar.instance;
             var setup = Factory.Definitions.First(p => p.Value.index == 29).Key;
-            var parent = Enemies.SpawnEnemy(setup, player.transform.position + Vector3.forward * 3, Quaternion.identity).Single();
+            var parent = Enemies.SpawnEnemy(setup, player.transform.position + Vector3.forward * 2, Quaternion.identity).Single();
             parent.DespawnedTimerSet(.05f, false);
             var brain = parent.GetComponentInChildren<CreatureBrain>(true);
             var view = brain.GetComponent<PhotonView>();
-            // The trapper attacks in the room, its state and grass hazard go out by RPC.
-            for (int i = 0; i < 60 * 20 && !view.SentRpcs.Any(r => r.Method == "HazardRPC"); i++) PlayerLoop.Frame();
+            // The trapper attacks in the room, its state and grass hazard go out by RPC. A still player is only
+            // sensed within 2.4 m, so the player keeps 2 m from it.
+            for (int i = 0; i < 60 * 20 && !view.SentRpcs.Any(r => r.Method == "HazardRPC"); i++)
+            { player.transform.position = brain.transform.position + CreatureBrain.Flat(player.transform.position - brain.transform.position).normalized * 2; PlayerLoop.Frame(); }
             var sent = view.SentRpcs.First(r => r.Method == "HazardRPC"); double at = PhotonNetwork.Time;
             Assert.Contains(view.SentRpcs, r => r.Method == "StateRPC" && (bool)r.Args[11]);
             PlayerLoop.Run(.5f);
