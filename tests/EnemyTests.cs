@@ -45,7 +45,7 @@ public class EnemyTests
             Assert.Contains("Registered definitions: 42", status);
             Assert.Contains("Enabled roster: " + Assets.Roster[0].name + "\n", status);
             Assert.Contains("Selected floor roster: Enemy - AH - " + Assets.Roster[0].name, status);
-            Assert.Contains("SPAWN PICK: share=100%; pool=After Hours; candidates=1; capsApplied=True; crossTier=True", File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "AfterHours-diagnostics.log")));
+            Assert.Contains("SPAWN PICK: share=100%; pool=After Hours; candidates=1; capsApplied=True; crossTier=True", Host.Log);
             Plugin.Share.Value = 0;
             director.AmountSetup();
             Assert.All(Picked(director), s => Assert.False(Factory.IsOurs(s)));
@@ -62,10 +62,7 @@ public class EnemyTests
             Floor();
             var player = PlayerAvatar.instance;
             var def = Assets.Roster[4];
-            var setup = Factory.Definitions.First(p => p.Value.index == def.index).Key;
-            var parent = Enemies.SpawnEnemy(setup, player.transform.position + Vector3.forward * 2f, Quaternion.identity).Single();
-            parent.DespawnedTimerSet(.05f, false);
-            var brain = parent.GetComponentInChildren<CreatureBrain>(true);
+            var brain = Host.Spawn(def.index, player.transform.position + Vector3.forward * 2f);
             var rest = Quaternion.identity; var posed = false;
             for (int i = 0; i < 60 * 20 && player.playerHealth.health == 100; i++)
             {
@@ -74,7 +71,7 @@ public class EnemyTests
             }
             Assert.Equal(100 - Mathf.RoundToInt(def.damage * Plugin.Damage.Value), player.playerHealth.health);
             Assert.True(posed, "the rig took an attack pose");
-            var log = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "AfterHours-diagnostics.log"));
+            var log = Host.Log;
             foreach (var e in new[] { "spawn active", "target noticed", "attack begin", "damage=" + Mathf.RoundToInt(def.damage * Plugin.Damage.Value) })
                 Assert.Contains("CREATURE " + def.name + ": " + e, log);
             // Its signature hit afflicts the local player: vignette and desaturation while it lasts.
@@ -88,14 +85,14 @@ public class EnemyTests
             int seen = log.Split("target escaped").Length;
             for (int k = 0; k < 300 && brain.Target; k++) PlayerLoop.Frame();
             Assert.False(brain.Visible(player));
-            Assert.True(File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "AfterHours-diagnostics.log")).Split("target escaped").Length > seen);
+            Assert.True(Host.Log.Split("target escaped").Length > seen);
             Object.Destroy(wall);
             brain.Enemy.Health.Hurt(10000, Vector3.forward);
-            log = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "AfterHours-diagnostics.log"));
+            log = Host.Log;
             int hurt = log.LastIndexOf("CREATURE " + def.name + ": hurt; health="), death = log.LastIndexOf("CREATURE " + def.name + ": death");
             Assert.True(hurt >= 0 && hurt < death);
             Assert.Contains(Object.FindObjectsOfType<Transform>(), t => t.name == "After Hours debris");
-            Assert.False(parent.Spawned);
+            Assert.False(brain.Parent.Spawned);
             PlayerLoop.Run(3.5f);
             Assert.DoesNotContain(Object.FindObjectsOfType<Transform>(), t => t.name == "After Hours debris");
             Assert.True(PostProcessing.Instance.vignetteIntensity == 0 && PostProcessing.Instance.saturation == 0);

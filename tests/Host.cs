@@ -10,6 +10,15 @@ public sealed class Host
 {
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "afterhours-tests-" + Environment.ProcessId);
     public static string Config => Path.Combine(Root, "config", "ralvedor.afterhours.cfg");
+    public static string Log => File.ReadAllText(Path.Combine(Root, "AfterHours-diagnostics.log"));
+
+    // A creature spawned through REPOLib as the level spawns it, its despawned wait cut short.
+    internal static AfterHours.CreatureBrain Spawn(int index, Vector3 at)
+    {
+        var parent = REPOLib.Modules.Enemies.SpawnEnemy(AfterHours.Factory.Definitions.First(p => p.Value.index == index).Key, at, Quaternion.identity).Single();
+        parent.DespawnedTimerSet(.05f, false);
+        return parent.GetComponentInChildren<AfterHours.CreatureBrain>(true);
+    }
 
     public Host()
     {

@@ -1,9 +1,7 @@
 // Job 9: lobby sync in a Photon room: versions, the host's roster and damage, attack state and late joiners.
 using AfterHours;
-using BepInEx;
 using ExitGames.Client.Photon;
 using Photon.Pun;
-using REPOLib.Modules;
 using UnityEngine;
 using Xunit;
 
@@ -11,7 +9,7 @@ using Xunit;
 public class LobbyTests
 {
     static readonly long All = (1L << 42) - 1; // bit i for each of the 42 creatures
-    static int Picks() => File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "AfterHours-diagnostics.log")).Split("SPAWN PICK").Length;
+    static int Picks() => Host.Log.Split("SPAWN PICK").Length;
 
     [Fact]
     public void The_host_publishes_version_roster_and_damage_and_a_client_takes_the_rooms()
@@ -59,7 +57,7 @@ public class LobbyTests
             Assert.False(Plugin.AllPeersReady);
             Plugin.Share.Value = 100; Console.SetOut(output);
             EnemyDirector.instance.AmountSetup();
-            var line = File.ReadAllLines(Path.Combine(Paths.BepInExRootPath, "AfterHours-diagnostics.log")).Last(l => l.Contains("SPAWN PICK"));
+            var line = Host.Log.Split('\n').Last(l => l.Contains("SPAWN PICK"));
             Assert.Contains("pool=After Hours", line); Assert.EndsWith("peerVersionsConfirmed=False", line);
             Assert.Contains("Some peer versions are unconfirmed", output.ToString());
             PhotonNetwork.PlayerList.Single(p => p.NickName == "Unmodded").CustomProperties["ah.version"] = "1.1.10";
@@ -77,10 +75,7 @@ public class LobbyTests
             GameHost.PlayLevel(); PlayerLoop.Run(.2f);
             PhotonNetwork.CreateRoom("state");
             var player = PlayerAvatar.instance;
-            var setup = Factory.Definitions.First(p => p.Value.index == 29).Key;
-            var parent = Enemies.SpawnEnemy(setup, player.transform.position + Vector3.forward * 2, Quaternion.identity).Single();
-            parent.DespawnedTimerSet(.05f, false);
-            var brain = parent.GetComponentInChildren<CreatureBrain>(true);
+            var brain = Host.Spawn(29, player.transform.position + Vector3.forward * 2);
             var view = brain.GetComponent<PhotonView>();
             // The trapper attacks in the room, its state and grass hazard go out by RPC. A still player is only
             // sensed within 2.4 m, so the player keeps 2 m from it.

@@ -1,6 +1,5 @@
 // Job 7: loot registered from a native valuable, spawned through REPOLib, and a held item's warned effect.
 using AfterHours;
-using BepInEx;
 using Photon.Pun;
 using REPOLib.Modules;
 using UnityEngine;
@@ -9,7 +8,7 @@ using Xunit;
 [Collection("host")]
 public class LootTests
 {
-    static string[] Effects(LootDef d) => File.ReadAllLines(Path.Combine(Paths.BepInExRootPath, "AfterHours-diagnostics.log")).Where(l => l.Contains("LOOT EFFECT: " + d.name + ";")).ToArray();
+    static string[] Effects(LootDef d) => Host.Log.Split('\n').Where(l => l.Contains("LOOT EFFECT: " + d.name + ";")).ToArray();
 
     // A played floor (vanilla enemies only) with the item spawned in front of the player and held by them.
     static (GameObject item, LootDef def) Held(string effect)

@@ -8,13 +8,13 @@ using Xunit;
 [Collection("host")]
 public class MenuTests
 {
-    static void Click(Component c) => c.GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
+    internal static void Click(Component c) => c.GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
     static REPOPopupPage Page(string header) => Object.FindObjectsOfType<REPOPopupPage>().SingleOrDefault(p => p.headerTMP.text == header);
     static REPOButton Back(REPOPopupPage p) => p.GetComponentsInChildren<REPOButton>().Single(b => b.labelTMP.text == "Back");
-    static string[] Labels(REPOPopupPage p) => p.GetComponentsInChildren<REPOLabel>().Select(l => l.labelTMP.text).ToArray();
+    internal static string[] Labels(REPOPopupPage p) => p.GetComponentsInChildren<REPOLabel>().Select(l => l.labelTMP.text).ToArray();
 
     // The game opens its settings page; MenuLib builds its buttons on the page's Start (next frame).
-    static REPOPopupPage OpenRoster()
+    internal static REPOPopupPage OpenRoster()
     {
         var settings = MenuManager.instance.PageOpen(MenuPageIndex.Settings);
         PlayerLoop.Frame();

@@ -1,6 +1,5 @@
 // Jobs 10 and 11: mimics disguised as a far, unseen remote player, and replaying that player's recognised speech.
 using AfterHours;
-using BepInEx;
 using ExitGames.Client.Photon;
 using MenuLib.MonoBehaviors;
 using Photon.Pun;
@@ -25,13 +24,7 @@ public class MimicTests
         return SemiFunc.PlayerGetList().Single(a => a.photonView.OwnerActorNr == ada.ActorNumber);
     }
 
-    static CreatureBrain Spawn(int index, Vector3 at)
-    {
-        var parent = Enemies.SpawnEnemy(Factory.Definitions.First(p => p.Value.index == index).Key, at, Quaternion.identity).Single();
-        parent.DespawnedTimerSet(.05f, false);
-        PlayerLoop.Run(.2f);
-        return parent.GetComponentInChildren<CreatureBrain>(true);
-    }
+    static CreatureBrain Spawn(int index, Vector3 at) { var brain = Host.Spawn(index, at); PlayerLoop.Run(.2f); return brain; }
 
     [Fact]
     public void A_mimic_wears_a_far_unseen_player_follows_copies_a_crouch_backs_off_from_a_group_and_attacks_alone()
@@ -116,14 +109,11 @@ public class MimicTests
             var mouth = brain.Body.GetComponents<AudioSource>().Single(s => s.clip && s.clip.name == "AH session voice");
             Assert.True(mouth.isPlaying);
             Assert.InRange(mouth.clip.length, 1.6f, 2f); // the phrase, cut at its pause
-            Assert.Contains("MIMIC voice: species=" + brain.Def.id + "; context=help; local disguise actor=" + ada.photonView.OwnerActorNr, File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "AfterHours-diagnostics.log")));
+            Assert.Contains("MIMIC voice: species=" + brain.Def.id + "; context=help; local disguise actor=" + ada.photonView.OwnerActorNr, Host.Log);
             // The settings page shows the recogniser's status; "Clear local voice clips" wipes the clip, even mid-replay.
-            static void Click(Component c) => c.GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
-            var settings = MenuManager.instance.PageOpen(MenuPageIndex.Settings); PlayerLoop.Frame();
-            Click(settings.GetComponentsInChildren<REPOButton>().Single(b => b.labelTMP.text == "After Hours"));
-            var page = Object.FindObjectsOfType<REPOPopupPage>().Single(p => p.headerTMP.text == "AFTER HOURS");
-            Assert.Contains(Clips(1) + "ready", page.GetComponentsInChildren<REPOLabel>().Select(l => l.labelTMP.text));
-            Click(page.GetComponentsInChildren<REPOButton>().Single(b => b.labelTMP.text == "Clear local voice clips"));
+            var page = MenuTests.OpenRoster();
+            Assert.Contains(Clips(1) + "ready", MenuTests.Labels(page));
+            MenuTests.Click(page.GetComponentsInChildren<REPOButton>().Single(b => b.labelTMP.text == "Clear local voice clips"));
             Assert.Equal(Clips(0) + "ready", MimicVoiceBank.Status);
             Assert.False(mouth.isPlaying);
             // Said again and kept, then the room is left: wiped too.
