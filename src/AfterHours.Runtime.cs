@@ -203,10 +203,10 @@ namespace AfterHours
             return 0f;
         }
         /// <summary>
-        /// Counts as crossed when the moment is hit exactly on either frame; the same moment can
-        /// count on two frames in a row only if the frame time does not advance.
+        /// Counts as crossed when the moment falls after the previous frame's time and at or
+        /// before the current one, so a moment hit exactly counts on one frame only.
         /// </summary>
-        internal static bool Crossed(float previous, float current, float moment) => previous <= moment && current >= moment;
+        internal static bool Crossed(float previous, float current, float moment) => previous < moment && current >= moment;
         internal static float Smooth(float value)
         {
             float t = Math.Max(0f, Math.Min(1f, value));

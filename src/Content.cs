@@ -316,10 +316,12 @@ namespace AfterHours
         }
         void Mote(Vector3 position, Vector3 scale, bool angular = false, Quaternion? rotation = null)
         {
-            if (used >= motes.Count)
+            // A pooled mote of the other shape is replaced, so a bomb drawn after debris stays a
+            // sphere and a strip stays a cube.
+            bool other = used < motes.Count && motes[used].GetComponent<MeshFilter>().sharedMesh.name != (angular ? "Cube" : "Sphere");
+            if (other) { Destroy(motes[used].gameObject); motes.RemoveAt(used); }
+            if (other || used >= motes.Count)
             {
-                // The shape is fixed when the mote is created. A pooled mote reused later keeps
-                // its original cube or sphere whatever angular asks for.
                 var go = GameObject.CreatePrimitive(angular ? PrimitiveType.Cube : PrimitiveType.Sphere);
                 // The collider is removed so the cues never push players or props.
                 Destroy(go.GetComponent<Collider>());
@@ -327,7 +329,7 @@ namespace AfterHours
                 Color color; ColorUtility.TryParseHtmlString("#" + Brain.Def.color, out color);
                 var r = go.GetComponent<Renderer>(); r.sharedMaterial = Assets.Material(color * .7f, false, .08f, .7f);
                 r.shadowCastingMode = ShadowCastingMode.Off;
-                motes.Add(go.transform);
+                motes.Insert(used, go.transform);
             }
             // This claims the next pooled slot. Position, rotation and scale are all rewritten, so
             // nothing carries over from a slot's earlier use.

@@ -105,7 +105,7 @@ public sealed class LootBehavior : MonoBehaviour
     void Restore() { if(body&&def!=null) body.mass=def.mass; if(phys&&def!=null) phys.massOriginal=def.mass; restoreAt=0; if(lamp) lamp.enabled=false; }
     void Update()
     {
-        if(!phys||!body) return; audio.volume=Plugin.Volume.Value; audio.outputAudioMixerGroup=Assets.Mixer;
+        if(!phys||!body) return; audio.volume=Plugin.Volume.Value; if(Assets.Mixer) audio.outputAudioMixerGroup=Assets.Mixer;
         if(restoreAt>0&&Time.time>=restoreAt) Restore(); if(lamp&&lamp.enabled) lamp.intensity=Mathf.Lerp(.2f,1.3f,.5f+.5f*Mathf.Sin(Time.time*8));
         // Only the master client or a singleplayer game rolls effects. Other clients just play the
         // cues received over RPC.
@@ -132,7 +132,7 @@ public sealed class LootBehavior : MonoBehaviour
         if(rig) rig.threat=stage==0?.8f:0;
         // The disco lamp is created on first use and reused afterwards. Restore switches it off
         // after 3 seconds.
-        if(stage==1&&(def.effect=="confetti"||def.effect=="disco")) { AttackVisual.Burst(transform.position+Vector3.up*.4f,new CreatureDef{color=def.color}); if(def.effect=="disco"){ if(!lamp){var go=new GameObject("AH tiny disco lamp");go.transform.SetParent(transform,false);go.transform.localPosition=Vector3.up*.7f;lamp=go.AddComponent<Light>();lamp.type=LightType.Point;lamp.range=2.8f;lamp.shadows=LightShadows.None;lamp.color=variant==0?Color.cyan:Color.magenta;} lamp.enabled=true;restoreAt=Time.time+3;}}
+        if(stage==1&&(def.effect=="confetti"||def.effect=="disco")) { AttackVisual.Burst(transform.position+Vector3.up*.4f,new CreatureDef{color=def.color}); if(def.effect=="disco"){ if(!lamp){var go=new GameObject("AH tiny disco lamp");go.transform.SetParent(transform,false);go.transform.localPosition=Vector3.up*.7f;lamp=go.AddComponent<Light>();lamp.type=LightType.Point;lamp.range=2.8f;lamp.shadows=LightShadows.None;} lamp.color=variant==0?Color.cyan:Color.magenta; lamp.enabled=true;restoreAt=Time.time+3;}}
     }
     void Fire()
     {

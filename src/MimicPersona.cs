@@ -211,7 +211,7 @@ public sealed class MimicPersona : MonoBehaviour
 		foreach (var renderer in disguiseRoot.GetComponentsInChildren<Renderer>(true)) renderer.enabled = true;
 		// Copies take the rig's layer so they render and are hit like the creature's own body.
 		foreach (var transformCopy in disguiseRoot.GetComponentsInChildren<Transform>(true)) transformCopy.gameObject.layer = brain.Rig.gameObject.layer;
-		poseBones = disguiseRoot.GetComponentsInChildren<Transform>()
+		poseBones = disguiseRoot.GetComponentsInChildren<Transform>(true)
 			.Where(t => t.name.IndexOf("upperarm", StringComparison.OrdinalIgnoreCase) >= 0 || t.name.IndexOf("thigh", StringComparison.OrdinalIgnoreCase) >= 0).ToArray();
 		poseRest = poseBones.Select(t => t.localRotation).ToArray();
 		root.transform.localPosition = brain.Rig.transform.localPosition;

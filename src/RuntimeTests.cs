@@ -52,7 +52,7 @@ public sealed class RuntimeTests : MonoBehaviour {
         float timeout = Time.realtimeSinceStartup + 75f;
         while ((!SemiFunc.RunIsTutorial() || !LevelGenerator.Instance || !LevelGenerator.Instance.Generated || !PlayerAvatar.instance || !PlayerAvatar.instance.tumble) && Time.realtimeSinceStartup < timeout) yield return new WaitForSecondsRealtime(0.5f);
         // Quits when the wait times out without a player or a generated level.
-        if (!PlayerAvatar.instance || !LevelGenerator.Instance.Generated) { Record("FAIL: tutorial did not initialize"); Application.Quit(); yield break; }
+        if (!PlayerAvatar.instance || !LevelGenerator.Instance || !LevelGenerator.Instance.Generated) { Record("FAIL: tutorial did not initialize"); Application.Quit(); yield break; }
         yield return new WaitForSecondsRealtime(2f);
         if (Environment.GetCommandLineArgs().Contains("--afterhours-expansion")) {
             yield return ExpansionSmoke();
@@ -173,9 +173,12 @@ public sealed class RuntimeTests : MonoBehaviour {
                 if (definition.index==1 || definition.index==24) CaptureActor(brain, Path.Combine(directory, definition.id + "-ingame.png"));
             } catch (Exception exception) { Record("FAIL combat " + definition.name + ": " + exception); }
             // Valuable drops are turned off before the lethal hit, so a kill does not leave loot
-            // in the arena for later cases.
-            brain.Enemy.Health.spawnValuable = false;
-            brain.Enemy.Health.Hurt(10000, Vector3.forward);
+            // in the arena for later cases. A spawn missing its native parts failed above and is
+            // only removed below.
+            if (brain && brain.Enemy && brain.Enemy.Health) {
+                brain.Enemy.Health.spawnValuable = false;
+                brain.Enemy.Health.Hurt(10000, Vector3.forward);
+            }
             yield return new WaitForSecondsRealtime(.5f);
             if (spawned) {
                 if (!spawned.Spawned) Record("PASS " + definition.name + ": native death and despawn");
@@ -300,58 +303,64 @@ public sealed class RuntimeTests : MonoBehaviour {
     /// filtered list it writes back into the argument array.
     /// </summary>
     void ValidateRosterSelection() {
-        // The share setting is saved here and restored at the end. The checks set the enable
-        // toggles back to true rather than to their earlier values.
+        // The share setting and every toggle are saved here and restored at the end, also when a
+        // check throws, so the run leaves the user's configuration as it found it.
         int previous = Plugin.Share.Value;
-        Plugin.Share.Value = 100;
-        var prefix = HarmonyLib.AccessTools.Method(typeof(SpawnChoicePatch), "Prefix");
-        foreach (int tier in new[]{1,2,3}) {
-            object[] arguments = { Factory.List(EnemyDirector.instance, tier).ToList() };
-            prefix.Invoke(null, arguments);
-            Check(((List<EnemySetup>)arguments[0]).Count > 0 && ((List<EnemySetup>)arguments[0]).All(Factory.IsOurs), "100 percent left vanilla in tier " + tier);
-        }
-        Plugin.Share.Value = 0;
-        foreach (int tier in new[]{1,2,3}) {
-            object[] arguments = { Factory.List(EnemyDirector.instance, tier).ToList() };
-            prefix.Invoke(null, arguments);
-            Check(((List<EnemySetup>)arguments[0]).Count > 0 && ((List<EnemySetup>)arguments[0]).All(s => !Factory.IsOurs(s)), "0 percent selected custom in tier " + tier);
-        }
+        var toggles = Plugin.Enabled.ToDictionary(entry => entry.Key, entry => entry.Value.Value);
+        bool pack = Plugin.PackEnabled.Value, memes = Plugin.Memes.Value;
+        try {
+            Plugin.Share.Value = 100;
+            var prefix = HarmonyLib.AccessTools.Method(typeof(SpawnChoicePatch), "Prefix");
+            foreach (int tier in new[]{1,2,3}) {
+                object[] arguments = { Factory.List(EnemyDirector.instance, tier).ToList() };
+                prefix.Invoke(null, arguments);
+                Check(((List<EnemySetup>)arguments[0]).Count > 0 && ((List<EnemySetup>)arguments[0]).All(Factory.IsOurs), "100 percent left vanilla in tier " + tier);
+            }
+            Plugin.Share.Value = 0;
+            foreach (int tier in new[]{1,2,3}) {
+                object[] arguments = { Factory.List(EnemyDirector.instance, tier).ToList() };
+                prefix.Invoke(null, arguments);
+                Check(((List<EnemySetup>)arguments[0]).Count > 0 && ((List<EnemySetup>)arguments[0]).All(s => !Factory.IsOurs(s)), "0 percent selected custom in tier " + tier);
+            }
 
-        Plugin.Share.Value = 100;
-        // Enables only index 0. With a 100 percent share, each tier must then contain exactly that
-        // one creature.
-        foreach (var definition in Assets.Roster) Plugin.Enabled[definition.index].Value = definition.index == 0;
-        foreach (int tier in new[]{1,2,3}) {
-            object[] arguments = { Factory.List(EnemyDirector.instance, tier).ToList() };
-            prefix.Invoke(null, arguments);
-            Check(((List<EnemySetup>)arguments[0]).Count == 1 && ((List<EnemySetup>)arguments[0]).All(s => Factory.TryDefinition(s, out var definition) && definition.index == 0), "Sparse roster did not honor 100 percent in tier " + tier);
-        }
-        foreach (var definition in Assets.Roster) Plugin.Enabled[definition.index].Value = true;
+            Plugin.Share.Value = 100;
+            // Enables only index 0. With a 100 percent share, each tier must then contain exactly that
+            // one creature.
+            foreach (var definition in Assets.Roster) Plugin.Enabled[definition.index].Value = definition.index == 0;
+            foreach (int tier in new[]{1,2,3}) {
+                object[] arguments = { Factory.List(EnemyDirector.instance, tier).ToList() };
+                prefix.Invoke(null, arguments);
+                Check(((List<EnemySetup>)arguments[0]).Count == 1 && ((List<EnemySetup>)arguments[0]).All(s => Factory.TryDefinition(s, out var definition) && definition.index == 0), "Sparse roster did not honor 100 percent in tier " + tier);
+            }
+            foreach (var definition in Assets.Roster) Plugin.Enabled[definition.index].Value = true;
 
-        foreach (var definition in Assets.Roster) {
-            // Each creature is disabled on its own and checked only in its own tier's list, then
-            // enabled again before the next one.
-            Plugin.Enabled[definition.index].Value = false;
-            object[] arguments = { Factory.List(EnemyDirector.instance, definition.tier).ToList() };
-            prefix.Invoke(null, arguments);
-            Check(!((List<EnemySetup>)arguments[0]).Any(s => Factory.TryDefinition(s, out var value) && value.index == definition.index), "Disabled monster selected: " + definition.id);
-            Plugin.Enabled[definition.index].Value = true;
+            foreach (var definition in Assets.Roster) {
+                // Each creature is disabled on its own and checked only in its own tier's list, then
+                // enabled again before the next one.
+                Plugin.Enabled[definition.index].Value = false;
+                object[] arguments = { Factory.List(EnemyDirector.instance, definition.tier).ToList() };
+                prefix.Invoke(null, arguments);
+                Check(!((List<EnemySetup>)arguments[0]).Any(s => Factory.TryDefinition(s, out var value) && value.index == definition.index), "Disabled monster selected: " + definition.id);
+                Plugin.Enabled[definition.index].Value = true;
+            }
+            Plugin.PackEnabled.Value = false;
+            foreach (int tier in new[]{1,2,3}) {
+                object[] arguments = { Factory.List(EnemyDirector.instance, tier).ToList() };
+                prefix.Invoke(null, arguments);
+                Check(((List<EnemySetup>)arguments[0]).All(s => !Factory.IsOurs(s)), "Pack disable left a custom enemy in selection");
+            }
+            Plugin.PackEnabled.Value = true;
+            Plugin.Memes.Value = false;
+            foreach (int tier in new[]{1,2,3}) {
+                object[] arguments = { Factory.List(EnemyDirector.instance, tier).ToList() };
+                prefix.Invoke(null, arguments);
+                Check(((List<EnemySetup>)arguments[0]).All(s => !Factory.TryDefinition(s, out var value) || !value.meme), "Meme disable left meme creature in selection");
+            }
+            Plugin.Memes.Value = true;
+        } finally {
+            Plugin.Share.Value = previous; Plugin.PackEnabled.Value = pack; Plugin.Memes.Value = memes;
+            foreach (var entry in toggles) Plugin.Enabled[entry.Key].Value = entry.Value;
         }
-        Plugin.PackEnabled.Value = false;
-        foreach (int tier in new[]{1,2,3}) {
-            object[] arguments = { Factory.List(EnemyDirector.instance, tier).ToList() };
-            prefix.Invoke(null, arguments);
-            Check(((List<EnemySetup>)arguments[0]).All(s => !Factory.IsOurs(s)), "Pack disable left a custom enemy in selection");
-        }
-        Plugin.PackEnabled.Value = true;
-        Plugin.Memes.Value = false;
-        foreach (int tier in new[]{1,2,3}) {
-            object[] arguments = { Factory.List(EnemyDirector.instance, tier).ToList() };
-            prefix.Invoke(null, arguments);
-            Check(((List<EnemySetup>)arguments[0]).All(s => !Factory.TryDefinition(s, out var value) || !value.meme), "Meme disable left meme creature in selection");
-        }
-        Plugin.Memes.Value = true;
-        Plugin.Share.Value = previous;
         Record("PASS: all 42 individual host toggles, whole-pack disable, and meme-group disable filter native spawn selection.");
     }
 

@@ -314,7 +314,8 @@ namespace UnityEngine
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var g = new GameObject(type.ToString());
-            g.AddComponent<MeshFilter>();
+            // Named like the engine's built-in meshes, "Cube" and "Sphere".
+            g.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
             g.AddComponent<MeshRenderer>();
             if (type == PrimitiveType.Cube) g.AddComponent<BoxCollider>(); else g.AddComponent<SphereCollider>();
             return g;

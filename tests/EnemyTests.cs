@@ -99,4 +99,27 @@ public class EnemyTests
         }
         finally { Plugin.Share.Value = 42; }
     }
+
+    [Fact]
+    public void A_bomb_attack_draws_its_bombs_as_spheres_and_their_debris_as_cubes_in_reused_slots()
+    {
+        Plugin.Share.Value = 0;
+        try
+        {
+            Floor();
+            var brain = Host.Spawn(12, PlayerAvatar.instance.transform.position + Vector3.forward * 4f);
+            bool debris = false, bombAfterDebris = false;
+            for (int i = 0; i < 60 * 20 && !bombAfterDebris; i++)
+            {
+                PlayerLoop.Frame();
+                var motes = brain.GetComponentsInChildren<Transform>().Where(t => t.name == "After Hours material particle").ToArray();
+                // Debris fragments are the 0.08 cubes; bombs, fuses and trails are spheres.
+                foreach (var m in motes) Assert.Equal(m.localScale == Vector3.one * .08f ? "Cube" : "Sphere", m.GetComponent<MeshFilter>().sharedMesh.name);
+                bombAfterDebris |= debris && motes.Any(m => m.localScale != Vector3.one * .08f);
+                debris |= motes.Any(m => m.localScale == Vector3.one * .08f);
+            }
+            Assert.True(bombAfterDebris);
+        }
+        finally { Plugin.Share.Value = 42; }
+    }
 }

@@ -56,8 +56,13 @@ public class MimicTests
             Assert.True(Away() > 14);
             // Bo leaves: it comes after the lone player.
             PhotonNetwork.RemoveRemotePlayer(bo);
-            float far = Away(); PlayerLoop.Run(3);
+            // On the way its disguise swings the copied arms.
+            var arm = Disguise().GetComponentsInChildren<Transform>(true).First(t => t.name == "upperarm_l");
+            var rest = ada.playerAvatarVisuals.GetComponentsInChildren<Transform>(true).First(t => t.name == "upperarm_l").localRotation;
+            float far = Away(), swing = 0;
+            for (int i = 0; i < 60 * 3; i++) { PlayerLoop.Frame(); swing = Mathf.Max(swing, Quaternion.Angle(rest, arm.localRotation)); }
             Assert.True(Away() < far - 2);
+            Assert.True(swing > 3);
             // A spell in the truck (out of reach) cools it: 7 s of watching would make it hunt.
             player.RoomVolumeCheck.inTruck = true; PlayerLoop.Run(3); player.RoomVolumeCheck.inTruck = false;
             // Alone, the player walks up to it: it attacks while still disguised, not hunting, and hurts them.

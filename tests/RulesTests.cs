@@ -109,7 +109,7 @@ public class PureRules
     public void CrossedCountsExactMomentsAndSpinEndsAtTwoTurns()
     {
         Assert.True(SpecialAttackRules.Crossed(.4f, .5f, .5f));
-        Assert.True(SpecialAttackRules.Crossed(.5f, .6f, .5f));
+        Assert.False(SpecialAttackRules.Crossed(.5f, .6f, .5f));
         Assert.False(SpecialAttackRules.Crossed(.3f, .4f, .5f));
         Assert.False(SpecialAttackRules.Crossed(.51f, .6f, .5f));
         Assert.Equal(720f, SpecialAttackRules.SpinDegrees(3.2f), 2);
