@@ -356,7 +356,6 @@ public sealed class RuntimeTests : MonoBehaviour {
                 prefix.Invoke(null, arguments);
                 Check(((List<EnemySetup>)arguments[0]).All(s => !Factory.TryDefinition(s, out var value) || !value.meme), "Meme disable left meme creature in selection");
             }
-            Plugin.Memes.Value = true;
         } finally {
             Plugin.Share.Value = previous; Plugin.PackEnabled.Value = pack; Plugin.Memes.Value = memes;
             foreach (var entry in toggles) Plugin.Enabled[entry.Key].Value = entry.Value;

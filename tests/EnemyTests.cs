@@ -108,15 +108,16 @@ public class EnemyTests
         {
             Floor();
             var brain = Host.Spawn(12, PlayerAvatar.instance.transform.position + Vector3.forward * 4f);
+            // Debris fragments are the 0.08 cubes; bombs, fuses and trails are spheres.
+            var fragment = Vector3.one * .08f;
             bool debris = false, bombAfterDebris = false;
             for (int i = 0; i < 60 * 20 && !bombAfterDebris; i++)
             {
                 PlayerLoop.Frame();
                 var motes = brain.GetComponentsInChildren<Transform>().Where(t => t.name == "After Hours material particle").ToArray();
-                // Debris fragments are the 0.08 cubes; bombs, fuses and trails are spheres.
-                foreach (var m in motes) Assert.Equal(m.localScale == Vector3.one * .08f ? "Cube" : "Sphere", m.GetComponent<MeshFilter>().sharedMesh.name);
-                bombAfterDebris |= debris && motes.Any(m => m.localScale != Vector3.one * .08f);
-                debris |= motes.Any(m => m.localScale == Vector3.one * .08f);
+                foreach (var m in motes) Assert.Equal(m.localScale == fragment ? "Cube" : "Sphere", m.GetComponent<MeshFilter>().sharedMesh.name);
+                bombAfterDebris |= debris && motes.Any(m => m.localScale != fragment);
+                debris |= motes.Any(m => m.localScale == fragment);
             }
             Assert.True(bombAfterDebris);
         }
